@@ -187,7 +187,7 @@ namespace PhotometryExport
         }
 
         private void ExportWindow_FormClosing(object sender, FormClosingEventArgs e) { 
-            PhotometryType = rdbIes.Checked ? PhotometryType.Ies : rdbLdt.Checked ? PhotometryType.Ldt : PhotometryType.Original;
+            PhotometryType = rdbIes.Checked ? PhotometryType.IES : rdbLdt.Checked ? PhotometryType.LDT : PhotometryType.NONE;
         }
 
         private void chkRotateIES_CheckedChanged(object sender, EventArgs e) => RotateBy90 = chkRotateIES.Checked;

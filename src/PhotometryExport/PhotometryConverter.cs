@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Structure;
+using File = System.IO.File;
 
 namespace PhotometryExport
 {

@@ -15,7 +15,7 @@ namespace PhotometryExport
         {
             var ext = Path.GetExtension(targetPath);
             var path = Path.GetDirectoryName(targetPath);
-            return path + "\\" + manuName + "_" + artNo + ext;
+            return Path.Combine(path, manuName + "_" + artNo + ext);
         }
 
         public string GenerateEvrivioFileNameInPath(string targetPath, List<LampData> lamps, string artNo)
@@ -24,7 +24,7 @@ namespace PhotometryExport
             var partLampName = GetEvrivioLampNamePart(lamps);
             string ext = Path.GetExtension(targetPath);
             string path = Path.GetDirectoryName(targetPath);
-            return path + "\\" + partArticleNumber + "_" + partLampName + ext;
+            return Path.Combine(path, partArticleNumber + "_" + partLampName + ext);
         }
 
         private string GetEvrivioLampNamePart(List<LampData> lamps)
