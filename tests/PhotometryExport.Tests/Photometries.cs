@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using Xunit;
 
 namespace PhotometryExport.Tests
 {
@@ -34,6 +37,32 @@ namespace PhotometryExport.Tests
             return "IESNA:LM-63-2002\r\n[TEST] T-1\r\n[TESTLAB] Lab\r\n[DATE] 01-JAN-2026\r\n[MANUFAC] Maker\r\n" +
                    "[LUMCAT] L-1\r\n[LUMINAIRE] Lum\r\n[LAMPCAT] LED-1\r\n[LAMP] LED 1000lm\r\n" + tilt + "\r\n" +
                    string.Format(valuesLayout, lumens) + "\r\n0 45 90\r\n0 45 90\r\n300 200 50\r\n290 190 45\r\n280 180 40\r\n";
+        }
+    
+        /// <summary>
+        ///     Reads an IES text as an IES reader does: the header lines before TILT, the 13 values, the vertical and
+        ///     horizontal angles and the candelas [horizontal][vertical].
+        /// </summary>
+        public static IesFile Read(string[] lines)
+        {
+            var tilt = Array.FindIndex(lines, l => l.StartsWith("TILT="));
+            var v = string.Join(" ", lines.Skip(tilt + 1)).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray();
+            int nv = (int)v[3], nh = (int)v[4];
+            Assert.Equal(13 + nv + nh + nv * nh, v.Length);
+            return new IesFile
+            {
+                Header = lines.Take(tilt).ToArray(), Values = v.Take(13).ToArray(), Vertical = v.Skip(13).Take(nv).ToArray(),
+                Horizontal = v.Skip(13 + nv).Take(nh).ToArray(),
+                Candelas = Enumerable.Range(0, nh).Select(h => v.Skip(13 + nv + nh + h * nv).Take(nv).ToArray()).ToArray()
+            };
+        }
+
+        internal class IesFile
+        {
+            public string[] Header;
+            public double[] Values, Vertical, Horizontal;
+            public double[][] Candelas;
         }
     }
 }
