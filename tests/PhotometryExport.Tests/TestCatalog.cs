@@ -93,7 +93,7 @@ namespace PhotometryExport.Tests
         public string[] Export(PhotometryExporter exporter, PhotometryType type, bool rotate, params int[] ids)
         {
             exporter.ExportPhotometries(ids.ToList(), 0, OutDir, "Lumora", type, rotate);
-            return Directory.GetFiles(OutDir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
+            return Directory.GetFiles(OutDir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToArray();
         }
 
         public string[] ReadOut(string name) => System.IO.File.ReadAllLines(Path.Combine(OutDir, name));
