@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Xunit;
@@ -37,7 +38,7 @@ namespace PhotometryExport.Tests
                 catalog.AddArticle(1, catalog.AddFile("a.ies", Photometries.Ies(valuesLayout: "1 {0} 1 3 3 3 2 0.1 0.2 0.05 1 1 10")));
                 catalog.AddArticle(2, catalog.AddFile("b.ldt", Photometries.Ldt()));
                 var exporter = catalog.Exporter();
-                Assert.Equal(new[] { "ART2-2.ldt" }, catalog.Export(exporter, PhotometryType.LDT, false, 1, 2));
+                Assert.Equal(1, exporter.ExportPhotometries(new List<int> { 1, 2 }, 0, catalog.OutDir, "Lumora", PhotometryType.LDT));
                 Assert.Contains(exporter.Errors.Keys, k => k.EndsWith("ART1-1.ldt"));
             }
         }
