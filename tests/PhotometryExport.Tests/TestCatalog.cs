@@ -3,6 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Mono.Data.Sqlite;
+using Xunit;
+
+// PhotometryExporter keeps the state of an export in static fields: exports must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PhotometryExport.Tests
 {
