@@ -47,12 +47,12 @@ namespace PhotometryExport
         /// </summary>
         public double GetLampLumen(List<string> lines)
         {
-            return MultipleUseValue(lines, PhotometryExporter.MultipleUseLinePos.LumenPerLamp);
+            return MultipleUseValue(GetValueTokens(lines), PhotometryExporter.MultipleUseLinePos.LumenPerLamp);
         }
 
         public int GetNumberOfLamps(List<string> lines)
         {
-            return (int)MultipleUseValue(lines, PhotometryExporter.MultipleUseLinePos.NrLamps);
+            return (int)MultipleUseValue(GetValueTokens(lines), PhotometryExporter.MultipleUseLinePos.NrLamps);
         }
 
         /// <summary>
@@ -63,10 +63,10 @@ namespace PhotometryExport
         {
             values = null;
             var tokens = GetValueTokens(lines);
-            var start = GetValuesStart(lines, tokens);
+            var start = GetValuesStart(tokens);
             if (start < 0 || tokens[start].Position != 0) return;
-            var vertical = (int)MultipleUseValue(lines, PhotometryExporter.MultipleUseLinePos.NrVertAngles);
-            var horizontal = (int)MultipleUseValue(lines, PhotometryExporter.MultipleUseLinePos.NrHorzAngles);
+            var vertical = (int)MultipleUseValue(tokens, PhotometryExporter.MultipleUseLinePos.NrVertAngles);
+            var horizontal = (int)MultipleUseValue(tokens, PhotometryExporter.MultipleUseLinePos.NrHorzAngles);
             if (tokens.Count < start + vertical * horizontal) return;
             values = Enumerable.Range(0, horizontal).ToDictionary(h => h,
                 h => tokens.Skip(start + h * vertical).Take(vertical).Select(t => t.Text).ToList());
@@ -78,24 +78,23 @@ namespace PhotometryExport
         public int GetValuesStartIndex(List<string> lines)
         {
             var tokens = GetValueTokens(lines);
-            var start = GetValuesStart(lines, tokens);
+            var start = GetValuesStart(tokens);
             return start < 0 ? -1 : tokens[start].Line;
         }
 
-        private int GetValuesStart(List<string> lines, List<Token> tokens)
+        private static int GetValuesStart(List<Token> tokens)
         {
             if (tokens.Count < MultipleUseValues) return -1;
-            var start = MultipleUseValues + (int)MultipleUseValue(lines, PhotometryExporter.MultipleUseLinePos.NrVertAngles) +
-                        (int)MultipleUseValue(lines, PhotometryExporter.MultipleUseLinePos.NrHorzAngles);
+            var start = MultipleUseValues + (int)MultipleUseValue(tokens, PhotometryExporter.MultipleUseLinePos.NrVertAngles) +
+                        (int)MultipleUseValue(tokens, PhotometryExporter.MultipleUseLinePos.NrHorzAngles);
             return start < tokens.Count ? start : -1;
         }
 
-        private double MultipleUseValue(List<string> lines, PhotometryExporter.MultipleUseLinePos pos)
+        private static double MultipleUseValue(List<Token> tokens, PhotometryExporter.MultipleUseLinePos pos)
         {
-            string[] values;
-            if (!GetMultipleUseLine(lines, out values))
+            if (tokens.Count < MultipleUseValues)
                 throw new FormatException("The IES text lacks the 13 values after TILT.");
-            return double.Parse(values[(int)pos], NumberStyles.Float, CultureInfo.InvariantCulture);
+            return double.Parse(tokens[(int)pos].Text, NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
