@@ -64,7 +64,7 @@ namespace Structure
             if (!_fileCache.TryGetValue(fileId, out cached))
             {
                 Query("SELECT f.FileName, f.ContentID, c.Content FROM Files f JOIN FileContents c ON c.ID = f.ContentID WHERE f.ID = @p0",
-                    r => cached = new File { ID = fileId, FileName = r.GetString(0), FileContentID = r.GetInt32(1), BinaryContent = (byte[])r[2] },
+                    r => cached = new File { FileName = r.GetString(0), FileContentID = r.GetInt32(1), BinaryContent = (byte[])r[2] },
                     fileId);
                 if (cached == null)
                 {
@@ -76,7 +76,7 @@ namespace Structure
             // a copy: the exporter replaces the content of the files that it converts
             return new File
             {
-                ID = cached.ID, FileName = cached.FileName, FileContentID = cached.FileContentID,
+                FileName = cached.FileName, FileContentID = cached.FileContentID,
                 BinaryContent = loadContent ? cached.BinaryContent : null
             };
         }
@@ -86,7 +86,7 @@ namespace Structure
         /// </summary>
         public LanguageDependentInformation GetLanguageDependentInformation(int id, int languageId, bool throwIfMissing)
         {
-            var info = new LanguageDependentInformation { ID = id };
+            var info = new LanguageDependentInformation();
             Query("SELECT LanguageID, Content FROM Texts WHERE ID = @p0 AND (@p1 = 0 OR LanguageID = @p1)",
                 r => info.Contents[r.GetInt32(0)] = r.IsDBNull(1) ? null : r.GetString(1), id, languageId);
             if (info.Contents.Count > 0) return info;

@@ -11,7 +11,6 @@ namespace Structure
     /// </summary>
     public class File
     {
-        public int ID { get; set; }
         public string FileName { get; set; }
         public int FileContentID { get; set; }
         public byte[] BinaryContent { get; set; }
@@ -22,7 +21,6 @@ namespace Structure
     /// </summary>
     public class LanguageDependentInformation
     {
-        public int ID { get; set; }
         public Dictionary<int, string> Contents { get; } = new Dictionary<int, string>();
 
         public string GetContent(int langId)
