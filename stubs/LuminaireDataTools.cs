@@ -1,11 +1,12 @@
 // Stand-in for DIAL's luminaire data library (Dial.Dialux.LuminaireData.LuminaireDataTools), which can't be
-// had here. It reads an EULUMDAT (.ldt) photometry, with only the members that PhotometryExport calls.
+// had here. It reads an EULUMDAT (.ldt) or IES (.ies) photometry, with only the members that PhotometryExport calls.
 
 using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using Dial.Dialux.UnifiedLuminaireData;
 
 namespace Dial.Dialux.LuminaireData.LuminaireDataTools
 {
@@ -23,10 +24,11 @@ namespace Dial.Dialux.LuminaireData.LuminaireDataTools
     public static class LuminaireFileReader
     {
         /// <summary>
-        ///     Reads an EULUMDAT text into target; throws InvalidDataException when it is not one.
+        ///     Reads an EULUMDAT or IES text into target; throws InvalidDataException when it is neither.
         /// </summary>
         public static void LoadLuminaireStream(byte[] data, Eulumdat2Impl target)
         {
+            if (IesPhotometry.IsIes(data)) data = IesPhotometry.Parse(data).ToEulumdat();
             var lines = Encoding.ASCII.GetString(data).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
                 .Select(l => l.Trim()).ToArray();
             if (lines.Length < 26) throw new InvalidDataException("Too few lines for EULUMDAT.");

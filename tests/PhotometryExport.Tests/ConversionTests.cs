@@ -50,6 +50,7 @@ namespace PhotometryExport.Tests
             Assert.True(tools.IsLDCFileAbsolute(Encoding.ASCII.GetBytes(Photometries.Ldt(-1))));
             Assert.False(tools.IsLDCFileAbsolute(Encoding.ASCII.GetBytes(Photometries.Ldt())));
             Assert.False(tools.IsLDCFileAbsolute(Encoding.ASCII.GetBytes(Photometries.Ies())));
+            Assert.True(tools.IsLDCFileAbsolute(Encoding.ASCII.GetBytes(Photometries.Ies("-1"))));
         }
 
         [Fact]

@@ -32,17 +32,17 @@ namespace PhotometryExport.Tests
         }
 
         [Theory]
-        [InlineData("1000", 2000, 2)]
-        [InlineData("1003", 1000, 1)] // within 5 lm: kept
-        [InlineData("-1", 2000, 1)] // absolute: kept
-        public void CandelasFollowTheArticlesLampFlux(string fileLumens, double articleFlux, double factor)
+        [InlineData("1000", 2000, 2000, 2)]
+        [InlineData("1003", 1000, 1000, 1)] // within 5 lm: kept
+        [InlineData("-1", 2000, -1, 1)] // absolute: kept, lumens -1
+        public void CandelasFollowTheArticlesLampFlux(string fileLumens, double articleFlux, double lumens, double factor)
         {
             using (var catalog = new TestCatalog())
             {
                 catalog.AddArticle(1, catalog.AddFile("a.ies", Photometries.Ies(fileLumens)), flux: articleFlux);
                 catalog.Export(PhotometryType.IES, 1);
                 var ies = Photometries.Read(catalog.ReadOut("ART1-1.ies"));
-                Assert.Equal(articleFlux, ies.Values[1]);
+                Assert.Equal(lumens, ies.Values[1]);
                 Assert.Equal(new[] { 300, 200, 50, 290, 190, 45, 280, 180, 40.0 }.Select(c => c * factor), ies.Candelas.SelectMany(c => c));
             }
         }
