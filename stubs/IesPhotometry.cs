@@ -27,6 +27,14 @@ namespace Dial.Dialux.UnifiedLuminaireData
             return Lines(data).Any(IsTiltLine);
         }
 
+        /// <summary>
+        ///     The photometry as EULUMDAT: an IES text converted, any other bytes as they are.
+        /// </summary>
+        public static byte[] AsEulumdat(byte[] data)
+        {
+            return IsIes(data) ? Parse(data).ToEulumdat() : data;
+        }
+
         public static IesPhotometry Parse(byte[] data)
         {
             var lines = Lines(data);

@@ -28,8 +28,7 @@ namespace Dial.Dialux.LuminaireData.LuminaireDataTools
         /// </summary>
         public static void LoadLuminaireStream(byte[] data, Eulumdat2Impl target)
         {
-            if (IesPhotometry.IsIes(data)) data = IesPhotometry.Parse(data).ToEulumdat();
-            var lines = Encoding.ASCII.GetString(data).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
+            var lines = Encoding.ASCII.GetString(IesPhotometry.AsEulumdat(data)).Replace("\r\n", "\n").Replace('\r', '\n').Split('\n')
                 .Select(l => l.Trim()).ToArray();
             if (lines.Length < 26) throw new InvalidDataException("Too few lines for EULUMDAT.");
             var isym = Int(lines, 2);

@@ -43,7 +43,7 @@ namespace Dial.Dialux.UnifiedLuminaireData
         public void LoadFromSafearray(ref object data)
         {
             var bytes = data as byte[] ?? throw new ArgumentException("A photometry is passed as a byte array.");
-            var ldt = IesPhotometry.IsIes(bytes) ? IesPhotometry.Parse(bytes).ToEulumdat() : bytes;
+            var ldt = IesPhotometry.AsEulumdat(bytes);
             LuminaireFileReader.LoadLuminaireStream(ldt, new Eulumdat2Impl());
             var dataItem = new DataItemClass();
             dataItem.LightEmittingObj.Add(new LightEmittingObjClass(ldt));
