@@ -53,10 +53,10 @@ namespace PhotometryExport
         #region Properties
         public string InitialFolder
         {
-            get => base.Created ? Text : string.Empty;
+            get => base.Created ? FolderPath : string.Empty;
             set {
                 if (this.Created && !string.IsNullOrEmpty(value))
-                    Text = value;
+                    FolderPath = value;
 
                 if (Directory.Exists(value))
                 {

@@ -644,9 +644,19 @@ namespace PhotometryExport
                     tempLines.AppendLine();
                 }
 
-                for (int i = 0; i < NrGAngles; i++)
+                long n = 36 + NrCPlanes + NrGAngles + NrStdEquipments * 6;
+
+                for (int i = 0; i < NumOfChunks; i++)
                 {
-                    _textFileContent[36 + NrCPlanes + NrStdEquipments * 6] = value[i].ToString();
+                    if (_textFileContent.Length - 1 == n)
+                    {
+                        n -= NrGAngles;
+                    }
+
+                    for (int j = 0; j < NrGAngles; j++)
+                    {
+                        _textFileContent[n++] = value[i][j].ToString(CultureInfo.InvariantCulture);
+                    }
                 }
 
                 tempLines = new StringBuilder();
@@ -772,8 +782,7 @@ namespace PhotometryExport
             if (fileName == null) throw new ArgumentNullException();
             if (!File.Exists(fileName)) throw new FileNotFoundException();
 
-            ASCIIEncoding encoding = new ASCIIEncoding();
-            return encoding.GetBytes(File.ReadAllText(fileName));
+            return File.ReadAllBytes(fileName);
 
 
         }

@@ -31,6 +31,16 @@ namespace PhotometryExport.Tests
         }
 
         [Fact]
+        public void NewIntensitiesAreStoredInTheLdt()
+        {
+            var converter = new PhotometricConverter();
+            converter.LoadByteArray(Encoding.ASCII.GetBytes(Photometries.Ldt()));
+            converter.IValues = new[] { new double[] { 30, 20, 5 }, new double[] { 28, 18, 4 } };
+            var ldt = Encoding.ASCII.GetString(converter.ConvertFile(PhotometryType.LDT)).Split(new[] { "\r\n", "\n" }, System.StringSplitOptions.None);
+            Assert.Equal(new[] { "0", "45", "90", "30", "20", "5", "28", "18", "4" }, ldt.Skip(46).Take(9));
+        }
+
+        [Fact]
         public void AnUnreadablePhotometryIsAnExportError()
         {
             using (var catalog = new TestCatalog())
