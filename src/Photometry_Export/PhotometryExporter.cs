@@ -232,11 +232,17 @@ namespace PhotometryExport
                 _databaseAccess.OpenDBConnection();
             }
 
-            Structure.File file = _databaseAccess.GetFile(fileId, true, false);
-
-            if (!wasOpenedBefore)
+            Structure.File file;
+            try
             {
-                _databaseAccess.CloseDBConnection();
+                file = _databaseAccess.GetFile(fileId, true, false);
+            }
+            finally
+            {
+                if (!wasOpenedBefore)
+                {
+                    _databaseAccess.CloseDBConnection();
+                }
             }
 
             return file;
@@ -448,6 +454,7 @@ namespace PhotometryExport
                 catch (Exception e)
                 {
                     _errors.Add("Could not get Luminaire from FileCache.", e);
+                    CloseCon();
                     return 0;
                 }
             }
@@ -551,6 +558,7 @@ namespace PhotometryExport
                 _multiplierFactor = 0;
                 int noLamps;
                 int x = 0; //Zähler für DICTonary
+                int fileCountBeforeArticle = _fileCount;
 
                 List<Structure.DataItem> dataItems;
                 try
@@ -560,6 +568,7 @@ namespace PhotometryExport
                 catch (Exception e)
                 {
                     _errors.Add("Not able to get DataItems", e);
+                    CloseCon();
                     return 0;
                 }
 
@@ -597,7 +606,9 @@ namespace PhotometryExport
                                 ? Structure.Helper.CreateProperFileName(art.InternalIdentifier + "-" + leo.LightEmittingSurface.ID)
                                 : CreateFromFileNamePattern(art);
                         fileNameWithoutExt = GetValidFileName(fileNameWithoutExt);
-                        String fileNameWithExtNo = fileNameWithoutExt;
+                        String fileNameWithExtNo = string.IsNullOrEmpty(_fileNamePattern) || _fileCount == fileCountBeforeArticle
+                            ? fileNameWithoutExt
+                            : Structure.Helper.CreateProperFileName(fileNameWithoutExt + "-" + _fileCount);
 
                         try
                         {
@@ -1253,6 +1264,11 @@ namespace PhotometryExport
         private static string FillDiValues(Structure.DataItem di, bool wallMount,
             ref Dictionary<string, double> values)
         {
+            if (di.Geo == null)
+            {
+                values[CaseShape] = 0;
+                return "Y";
+            }
             values[CaseShape] = di.Geo.Shape3D;
             values[TextCaseWidth] = 0;
             values[TextCaseLength] = 0;
@@ -1591,7 +1607,8 @@ namespace PhotometryExport
 
             if (!targetFileName.EndsWith(".ldt", StringComparison.CurrentCultureIgnoreCase))
                 targetFileName += ".ldt";
-            lines[(int)FixedLdtLines.ManufName] = manufName ?? string.Empty;
+            manufName = manufName ?? string.Empty;
+            lines[(int)FixedLdtLines.ManufName] = manufName;
             artName = artName.Replace("\n","");
             lines[(int)FixedLdtLines.ArtName] = artName;
             lines[(int)FixedLdtLines.ArtNo] = artNo;
@@ -1810,6 +1827,7 @@ namespace PhotometryExport
             lines = TrimLdcLines(lines);
 
             artName = artName.Replace("\n", "");
+            manufName = manufName ?? string.Empty;
             var positionTilt = lines.FindIndex(TiltLineFinder);
 
             var result = new List<string>
@@ -1895,14 +1913,15 @@ namespace PhotometryExport
                 }
 
             }
-            lumPerLamp = lamps[0].Equip.NoLamps * (lamps[0].Lamp.LampData.CorrectionFactor * lamps[0].Lamp.LampData.Flux);
+            if (lampsNumber > 0)
+                lumPerLamp = lamps[0].Equip.NoLamps * (lamps[0].Lamp.LampData.CorrectionFactor * lamps[0].Lamp.LampData.Flux);
 
             lines.InsertRange(index - 1, tmpLines.Count > 0 ? tmpLines : lampLines);
 
-            double lumPerLampModified = lumPerLamp / lampsNumber; // wenn Energiesparlampe mit Trafo 10 W vs 12 W
+            double lumPerLampModified = lampsNumber > 0 ? lumPerLamp / lampsNumber : 0; // wenn Energiesparlampe mit Trafo 10 W vs 12 W
 
             //Neuberechnung der Werte (hier: alles durch Anzahl Lichtpunkte teilen) 
-            if (!convertedAndValuesAdapted)
+            if (!convertedAndValuesAdapted && lampsNumber > 0)
             {
                 lines = CalculateNewValues(lumPerLampModified, lines, noLamps);
             }
@@ -2269,7 +2288,7 @@ namespace PhotometryExport
                             }
                         }
                     }
-                    return true;
+                    return m4d.DataItems.Any(d => d.Leos != null && d.Leos.Count > 0);
                 }
 
                 return false;
@@ -2378,7 +2397,8 @@ namespace PhotometryExport
                 var modelLeoZ = 0.0;
                 string length = "";
 
-                GetModelDimensions(ref modelCaseX, ref modelCaseY, ref modelCaseZ, ref modelLeoX, ref modelLeoY, ref modelLeoZ);
+                if (!GetModelDimensions(ref modelCaseX, ref modelCaseY, ref modelCaseZ, ref modelLeoX, ref modelLeoY, ref modelLeoZ))
+                    return false;
 
                 length = FillModelCaseValues(modelCaseX, modelCaseY, modelCaseZ, ref caseLength, ref caseHeigth, ref caseWidth, wallmount);
 

@@ -16,10 +16,14 @@ namespace PhotometryExport.Tests
             {
                 catalog.AddArticle(3, catalog.AddFile("a.ldt", Photometries.Ldt()));
                 catalog.Exec("UPDATE Texts SET Content = 'Spot 3/4' WHERE Content = 'Downlight 3'");
+                // a second LEO with a photometry of its own: its file is numbered, not written over the first
+                catalog.Exec("INSERT INTO LEOs (ID, DataItemID, LDCFileID, SizeX, SizeY) VALUES (9, 3, @p0, 0.1, 0.1)", catalog.AddFile("b.ldt", Photometries.Ldt(2)));
+                catalog.Exec("INSERT INTO LampData (LEOID, EquipmentID, LampID) VALUES (9, 3, 3)");
                 var exporter = catalog.Exporter();
-                Assert.Equal(1, exporter.ExportPhotometries(new List<int> { 3 }, 0, catalog.OutDir,
+                Assert.Equal(2, exporter.ExportPhotometries(new List<int> { 3 }, 0, catalog.OutDir,
                     "<Manufacturer_Name> <Article_ID> <Article_Name> <Article_Number> <Article_Identifier>", "Lumora", PhotometryType.LDT));
-                Assert.Equal(new[] { "Lumora 3 Spot 3_4 DL-3 ART3.ldt" }, Directory.GetFiles(catalog.OutDir).Select(Path.GetFileName));
+                Assert.Equal(new[] { "Lumora 3 Spot 3_4 DL-3 ART3-1.ldt", "Lumora 3 Spot 3_4 DL-3 ART3.ldt" },
+                    Directory.GetFiles(catalog.OutDir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             }
         }
 
@@ -110,6 +114,20 @@ namespace PhotometryExport.Tests
                 Assert.Equal(1, exporter.ExportPhotometries(new List<int> { 1, 2 }, 0, catalog.OutDir, "Lumora", PhotometryType.LDT));
                 Assert.Equal(new[] { "ART1-1" }, exporter.Errors.Keys);
                 Assert.NotNull(exporter.LastException);
+            }
+        }
+
+        [Fact]
+        public void ADataItemWithoutCaseGeometryExportsWithCaseSizesZero()
+        {
+            using (var catalog = new TestCatalog())
+            {
+                catalog.AddArticle(1, catalog.AddFile("a.ldt", Photometries.Ldt()));
+                var exporter = catalog.Exporter();
+                Assert.True(exporter.GetSelectedArticle(1, 0));
+                exporter.SelectedArticle.DataItems[0].Geo = null;
+                Assert.Equal(1, exporter.ExportPhotometries(new List<Structure.Article> { exporter.SelectedArticle }, 0, catalog.OutDir, "Lumora"));
+                Assert.Equal(new[] { "0", "0", "0", "250", "150" }, catalog.ReadOut("ART1-1.ldt").Skip(12).Take(5));
             }
         }
 

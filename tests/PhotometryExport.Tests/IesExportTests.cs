@@ -32,6 +32,24 @@ namespace PhotometryExport.Tests
         }
 
         [Theory]
+        [InlineData("DELETE FROM LampData")]
+        [InlineData("INSERT INTO Modules (ID) VALUES (1); INSERT INTO PhotometricGeometries (ModuleID, LDCFileID) VALUES (1, 1); " +
+                    "UPDATE LampData SET LampID = NULL, ModuleID = 1; UPDATE LEOs SET LampCanOverridePhotometry = 1; UPDATE Equipments SET LampCanOverridePhotometry = 1")]
+        public void ALeoWithoutALampKeepsTheFilesLampValues(string sql)
+        {
+            using (var catalog = new TestCatalog())
+            {
+                catalog.AddArticle(1, catalog.AddFile("a.ies", Photometries.Ies()), flux: 2000);
+                catalog.Exec(sql);
+                Assert.Equal(new[] { "ART1-1.ies" }, catalog.Export(PhotometryType.IES, 1));
+                var ies = Photometries.Read(catalog.ReadOut("ART1-1.ies"));
+                Assert.Contains("[LAMP] LED 1000lm", ies.Header);
+                Assert.Equal(new double[] { 1, 1000 }, ies.Values.Take(2));
+                Assert.Equal(new[] { 300, 200, 50, 290, 190, 45, 280, 180, 40.0 }, ies.Candelas.SelectMany(c => c));
+            }
+        }
+
+        [Theory]
         [InlineData("1000", 2000, 2000, 2)]
         [InlineData("1003", 1000, 1000, 1)] // within 5 lm: kept
         [InlineData("-1", 2000, -1, 1)] // absolute: kept, lumens -1
