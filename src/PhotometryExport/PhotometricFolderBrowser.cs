@@ -211,10 +211,10 @@ namespace PhotometryExport
         {
             try
             {
-                string str = tbPath.Text;
-                if (!Path.IsPathRooted(str))
+                string path = tbPath.Text;
+                if (!Path.IsPathRooted(path))
                 {
-                    tbPath.Text = Path.Combine(Directory.GetCurrentDirectory(), str);
+                    tbPath.Text = Path.Combine(Directory.GetCurrentDirectory(), path);
                 }
             }
             catch (ArgumentException)
@@ -228,9 +228,9 @@ namespace PhotometryExport
         {
             btnCancel.Left = gbMisc.Right - btnCancel.Width;
             btnOK.Left = btnCancel.Left - btnOK.Width - 4;
-            int num = Math.Max(btnOK.Top, btnCancel.Top);
-            btnOK.Top = num;
-            btnCancel.Top = num;
+            int buttonTop = Math.Max(btnOK.Top, btnCancel.Top);
+            btnOK.Top = buttonTop;
+            btnCancel.Top = buttonTop;
         }
 
         protected override void Dispose(bool disposing) {

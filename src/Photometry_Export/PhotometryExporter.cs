@@ -322,9 +322,9 @@ namespace PhotometryExport
                 _databaseAccess.OpenDBConnection();
             }
 
-            var lombo = _databaseAccess.GetLanguageDependentInformation(descId, 0, false);
+            var descriptionInfo = _databaseAccess.GetLanguageDependentInformation(descId, 0, false);
 
-            if (lombo == null)
+            if (descriptionInfo == null)
             {
                 if (!wasOpenedBefore)
                 {
@@ -334,10 +334,10 @@ namespace PhotometryExport
                 return string.Empty;
             }
 
-            string description = lombo.GetContent(langId);
+            string description = descriptionInfo.GetContent(langId);
             if (string.IsNullOrEmpty(description))
             {
-                description = lombo.GetContent(0);
+                description = descriptionInfo.GetContent(0);
             }
 
             if (!wasOpenedBefore)
@@ -1586,9 +1586,9 @@ namespace PhotometryExport
             if (TestPhotometry(file) != PhotometryType.LDT) return false; //wenn IES, dann nicht
 
             bool isAbsolutePhotometry = false;
-            using (AbsolutePhotometryTools ahazTools = new AbsolutePhotometryTools())
+            using (AbsolutePhotometryTools absolutePhotometryTools = new AbsolutePhotometryTools())
             {
-                if (ahazTools.IsLDCFileAbsolute(file.BinaryContent))
+                if (absolutePhotometryTools.IsLDCFileAbsolute(file.BinaryContent))
                 {
                     isAbsolutePhotometry = true;
                 }
@@ -1821,9 +1821,9 @@ namespace PhotometryExport
             
             var content = Encoding.ASCII.GetString(ldc.BinaryContent);
 
-            var lines1 = content.Replace("\r\n", "\n").Replace("\r", "\n");
+            var normalizedContent = content.Replace("\r\n", "\n").Replace("\r", "\n");
 
-            List<string> lines = new List<string>(lines1.Split('\n'));
+            List<string> lines = new List<string>(normalizedContent.Split('\n'));
             lines = TrimLdcLines(lines);
 
             artName = artName.Replace("\n", "");
@@ -1880,8 +1880,8 @@ namespace PhotometryExport
 
             lines.InsertRange(0, result);
 
-            Regex regex1 = new Regex(@"\d+W", RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
-            Regex regex2 = new Regex(@"\d+lm", RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
+            Regex wattRegex = new Regex(@"\d+W", RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
+            Regex lumenRegex = new Regex(@"\d+lm", RegexOptions.Singleline | RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
             var multipleLampsWritten = false;
             double lumPerLamp = 0;
             double fullLoad = 0;
@@ -1898,9 +1898,9 @@ namespace PhotometryExport
                     else
                         tmpLines.Add("[LAMPCAT] " + lampLineString);
 
-                    if (!regex1.IsMatch(lampLineString))
+                    if (!wattRegex.IsMatch(lampLineString))
                         lampLineString = lampLineString + " " + lamp.Lamp.LampData.Power.ToString() + "W";
-                    if (!regex2.IsMatch(lampLineString))
+                    if (!lumenRegex.IsMatch(lampLineString))
                         lampLineString = lampLineString + " " + lamp.Lamp.LampData.Flux.ToString() + "lm";
                     if (multipleLampsWritten)
                         tmpLines.Add("[MORE] LAMP: " + lampLineString);
@@ -1928,9 +1928,9 @@ namespace PhotometryExport
 
             string lumensInIesString = lumPerLampModified.ToString("#0.###", CultureInfo.InvariantCulture);
 
-            using (AbsolutePhotometryTools ahazTools = new AbsolutePhotometryTools())
+            using (AbsolutePhotometryTools absolutePhotometryTools = new AbsolutePhotometryTools())
             {
-                if (ahazTools.IsLDCFileAbsolute(ldc.BinaryContent))
+                if (absolutePhotometryTools.IsLDCFileAbsolute(ldc.BinaryContent))
                 {
                     lumensInIesString = "-1";
                 }
