@@ -117,7 +117,7 @@ namespace PhotometryExport
         private const string TextC90 = "c90";
         private const string TextC180 = "c180";
         private const string TextC270 = "c270";
-        private const string ConstIsRound = "isRound";
+        private const string CaseIsRound = "isRound";
         private const string LeoIsRound = "leoIsRound";
         private const string CaseShape = "caseShape";
         private static double _multiplierFactor = 0.0;
@@ -1030,7 +1030,7 @@ namespace PhotometryExport
                 {TextC90, 0},
                 {TextC180, 0},
                 {TextC270, 0},
-                {ConstIsRound, 0},
+                {CaseIsRound, 0},
                 {LeoIsRound,0}
 
             };
@@ -1273,28 +1273,28 @@ namespace PhotometryExport
             values[TextCaseWidth] = 0;
             values[TextCaseLength] = 0;
             values[TextCaseHeight] = 0;
-            var leoLength = di.Geo.SizeY;
-            var leoWidth = di.Geo.SizeX;
+            var caseLength = di.Geo.SizeY;
+            var caseWidth = di.Geo.SizeX;
             var length = "Y";
             values[TextCaseHeight] = di.Geo.SizeZ;
-            if (leoLength != 0) values[TextCaseLength] = leoLength;
+            if (caseLength != 0) values[TextCaseLength] = caseLength;
             if (di.Geo.Shape3D == 16 || di.Geo.Shape3D == 8 || di.Geo.Shape3D == 2)
             {
-                values[ConstIsRound] = 1;
+                values[CaseIsRound] = 1;
                 values[TextCaseWidth] = 0;
                 if (di.Geo.Shape3D == 8) values[TextCaseHeight] = 0; //Ellipse/Circle Upright out
             }
             else if (di.Geo.Shape3D == 128 || di.Geo.Shape3D == 32)
             {
-                values[TextCaseWidth] = leoWidth;
-                values[ConstIsRound] = 1;
-                values[TextCaseLength] = leoWidth;
-                values[TextCaseWidth] = leoLength;
+                values[TextCaseWidth] = caseWidth;
+                values[CaseIsRound] = 1;
+                values[TextCaseLength] = caseWidth;
+                values[TextCaseWidth] = caseLength;
             }
             else
             {
-                values[TextCaseWidth] = leoWidth;
-                values[ConstIsRound] = 0;
+                values[TextCaseWidth] = caseWidth;
+                values[CaseIsRound] = 0;
             }
 
             if (wallMount)
@@ -1346,7 +1346,7 @@ namespace PhotometryExport
                     written = WritePhotometryToLDT(ldc, values[TextLeoLength], values[TextLeoWidth],
                         values[TextCaseLength], values[TextCaseWidth], values[TextCaseHeight], values[TextC0],
                         values[TextC90], values[TextC180], values[TextC270], manufName, artName, artNo,
-                        fileNameWithoutExt, targetDir, lamps, hasModel, values[ConstIsRound], wallmount, rotateIes, useModelLeoSize, values[LeoIsRound], values[CaseShape]);
+                        fileNameWithoutExt, targetDir, lamps, hasModel, values[CaseIsRound], wallmount, rotateIes, useModelLeoSize, values[LeoIsRound], values[CaseShape]);
                     break;
                 case PhotometryType.IES:
                     extension = "ies";
@@ -1378,7 +1378,7 @@ namespace PhotometryExport
                                 values[TextCaseLength], values[TextCaseWidth], values[TextCaseHeight],
                                 values[TextC0],
                                 values[TextC90], values[TextC180], values[TextC270], manufName, artName, artNo,
-                                fileNameWithoutExt, targetDir, lamps, hasModel, values[ConstIsRound], wallmount, rotateIes, useModelLeoSize, values[LeoIsRound], values[CaseShape]);
+                                fileNameWithoutExt, targetDir, lamps, hasModel, values[CaseIsRound], wallmount, rotateIes, useModelLeoSize, values[LeoIsRound], values[CaseShape]);
                             break;
                         case PhotometryType.IES:
                         {
@@ -1392,7 +1392,7 @@ namespace PhotometryExport
                                 values[TextLeoLength] = 0;
                             }
                             written = WritePhotometryToIES(ldc, values[TextLeoLength], values[TextLeoWidth], cheight,
-                                values[ConstIsRound], manufName, artName,
+                                values[CaseIsRound], manufName, artName,
                                 artNo, fileNameWithoutExt, targetDir, lamps, hasModel, description, rotateIes, wallmount, useModelLeoSize, noLamps, false);
                         }
                             break;
@@ -1598,12 +1598,12 @@ namespace PhotometryExport
 
             var lines =
                 new List<string>(s.Replace("\r\n", "\n").Replace("\r", "\n").Split(new[] {'\n'}));
-            var nrLdtLinesToKeep = 0;
+            var nrCPlanes = 0;
             var checkNrCPlanes = lines[(int) FixedLdtLines.NumberCPlanes];
             double tmp;
             PhotometricConverter.ParseToDouble(checkNrCPlanes, out tmp);
-            nrLdtLinesToKeep = Convert.ToInt32(tmp);
-            var nrCPlaneArray = new double[nrLdtLinesToKeep];
+            nrCPlanes = Convert.ToInt32(tmp);
+            var cPlaneValues = new double[nrCPlanes];
 
             if (!targetFileName.EndsWith(".ldt", StringComparison.CurrentCultureIgnoreCase))
                 targetFileName += ".ldt";
@@ -1721,9 +1721,9 @@ namespace PhotometryExport
                     nrLamps*6); // 6 Zeilen pro Lampe. Wird später überschrieben. Bin zu faul, um eine genauere Zuordnung vorzunehmen...
 
                 //parse K-Values to double array; assuming exactly one Cplane-Value per CLine
-                for (int k = 0; k < nrLdtLinesToKeep; k++)
+                for (int k = 0; k < nrCPlanes; k++)
                 {
-                    PhotometricConverter.ParseToDouble(lines[k + (int) FixedLdtLines.NumberLamps + 11], out nrCPlaneArray[k]);                      
+                    PhotometricConverter.ParseToDouble(lines[k + (int) FixedLdtLines.NumberLamps + 11], out cPlaneValues[k]);                      
                 }
 
                 var indData = 0;
@@ -1763,10 +1763,10 @@ namespace PhotometryExport
             }
 
             //Compare DeltaC to DistanceCPlanes and the K-Values
-            var deltaCValue = CalculateDeltaC(nrCPlaneArray);
-            double tmpNrCPlanes;
-            PhotometricConverter.ParseToDouble(lines[(int) FixedLdtLines.DistanceCPlanes], out tmpNrCPlanes);
-            if (tmpNrCPlanes != deltaCValue && deltaCValue != -1)
+            var deltaCValue = CalculateDeltaC(cPlaneValues);
+            double distanceCPlanes;
+            PhotometricConverter.ParseToDouble(lines[(int) FixedLdtLines.DistanceCPlanes], out distanceCPlanes);
+            if (distanceCPlanes != deltaCValue && deltaCValue != -1)
             {
                 lines[(int) FixedLdtLines.DistanceCPlanes] = deltaCValue.ToString("#0.###",CultureInfo.InvariantCulture);
             }
@@ -2156,7 +2156,7 @@ namespace PhotometryExport
 
         private static List<string> CalculateNewValues(double lumenPerLamp, List<string> ldcLines, int noLamps = 0)
         {
-            var recalcSuccess = false;
+            var recalcFailed = false;
             var output = new List<string>(ldcLines); // Kopie
             var photometryIesTools = new PhotometricIESFunctions();
 
@@ -2191,7 +2191,7 @@ namespace PhotometryExport
                 {
                     if (!PhotometricConverter.ParseToDouble(valuesList[j], out result))
                     {
-                        recalcSuccess = true;
+                        recalcFailed = true;
                         break;
                     }
 
@@ -2199,7 +2199,7 @@ namespace PhotometryExport
                     valuesList[j] = newValue.ToString("#0.###", CultureInfo.InvariantCulture);
                 }
 
-                if (recalcSuccess)
+                if (recalcFailed)
                 {
                     break;
                 }
@@ -2211,7 +2211,7 @@ namespace PhotometryExport
                 output.Add(tmpString);
             }
 
-            if (!recalcSuccess)
+            if (!recalcFailed)
                 return output;
             return ldcLines;
         }
