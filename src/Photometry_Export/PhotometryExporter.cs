@@ -2022,19 +2022,19 @@ namespace PhotometryExport
                         {
                             DoIESDimensions(ref modelLeoWidth, ref modelLeoLength, ref modelCaseHeight, isRound,
                                 rotateIes);
-                            zeile[6] = 2.ToString("0");
+                            zeile[(int)MultipleUseLinePos.UnitsType] = 2.ToString("0");
                             if (modelLeoWidth == 0 || modelLeoLength == 0)
                             {
-                                zeile[7] = leowidth.ToString("#0.###",CultureInfo.InvariantCulture);
-                                zeile[8] = leoLength.ToString("#0.###",CultureInfo.InvariantCulture);
+                                zeile[(int)MultipleUseLinePos.Width] = leowidth.ToString("#0.###",CultureInfo.InvariantCulture);
+                                zeile[(int)MultipleUseLinePos.Length] = leoLength.ToString("#0.###",CultureInfo.InvariantCulture);
                                 zeile[(int)MultipleUseLinePos.Height] =
                                     cHeight.ToString("#0.###",CultureInfo.InvariantCulture);
 
                             }
                             else
                             {
-                                zeile[7] = modelLeoWidth.ToString("#0.###",CultureInfo.InvariantCulture);
-                                zeile[8] = modelLeoLength.ToString("#0.###",CultureInfo.InvariantCulture);
+                                zeile[(int)MultipleUseLinePos.Width] = modelLeoWidth.ToString("#0.###",CultureInfo.InvariantCulture);
+                                zeile[(int)MultipleUseLinePos.Length] = modelLeoLength.ToString("#0.###",CultureInfo.InvariantCulture);
                                 zeile[(int)MultipleUseLinePos.Height] =
                                     cHeight.ToString("#0.###",CultureInfo.InvariantCulture);
 
@@ -2070,14 +2070,14 @@ namespace PhotometryExport
 
                 if (tmpLines.Count > 0) //nur für Mehrfachlampen
                 {
-                    lines[zeilenNummer + 1] = lampsNumber.ToString("0",CultureInfo.InvariantCulture);
-                    lines[zeilenNummer + 2] = (lumensInIesString);
+                    lines[zeilenNummer + (int)FixedIESLinesAfterTILT.NrLamps] = lampsNumber.ToString("0",CultureInfo.InvariantCulture);
+                    lines[zeilenNummer + (int)FixedIESLinesAfterTILT.LumenPerLamp] = (lumensInIesString);
                     lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Wattage] = fullLoad.ToString("#0.###", CultureInfo.InvariantCulture);
                 }
                 if (!hasModel)
                 {
 
-                    lines[zeilenNummer + 7] = 2.ToString("0");
+                    lines[zeilenNummer + (int)FixedIESLinesAfterTILT.UnitsType] = 2.ToString("0");
                     lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Width] = leowidth.ToString("#0.###",CultureInfo.InvariantCulture);
                     lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Length] = leoLength.ToString("#0.###",CultureInfo.InvariantCulture);
                     lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Height] = cHeight.ToString("#0.###",CultureInfo.InvariantCulture);
@@ -2087,7 +2087,7 @@ namespace PhotometryExport
                 {
                     if (!useModelLeoSize && leowidth != 0 && leoLength != 0)
                     {
-                        lines[zeilenNummer + 7] = 2.ToString("0");
+                        lines[zeilenNummer + (int)FixedIESLinesAfterTILT.UnitsType] = 2.ToString("0");
                         lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Width] = leowidth.ToString("#0.###",CultureInfo.InvariantCulture);
                         lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Length] = leoLength.ToString("#0.###",CultureInfo.InvariantCulture);
                         lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Height] = cHeight.ToString("#0.###",CultureInfo.InvariantCulture);
@@ -2105,18 +2105,18 @@ namespace PhotometryExport
                         {
                             DoIESDimensions(ref modelLeoWidth, ref modelLeoLength, ref modelCaseHeight, isRound,
                                 rotateIes);
-                            lines[zeilenNummer + 7] = 2.ToString("0");
+                            lines[zeilenNummer + (int)FixedIESLinesAfterTILT.UnitsType] = 2.ToString("0");
                             if (modelLeoWidth == 0 || modelLeoLength == 0)
                             {
-                                lines[zeilenNummer + 8] = leowidth.ToString("#0.###", CultureInfo.InvariantCulture);
-                                lines[zeilenNummer + 9] = leoLength.ToString("#0.###", CultureInfo.InvariantCulture);
-                                lines[zeilenNummer + 10] = cHeight.ToString("#0.###", CultureInfo.InvariantCulture);
+                                lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Width] = leowidth.ToString("#0.###", CultureInfo.InvariantCulture);
+                                lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Length] = leoLength.ToString("#0.###", CultureInfo.InvariantCulture);
+                                lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Height] = cHeight.ToString("#0.###", CultureInfo.InvariantCulture);
                             }
                             else
                             {
-                                lines[zeilenNummer + 8] = modelLeoWidth.ToString("#0.###",CultureInfo.InvariantCulture);
-                                lines[zeilenNummer + 9] = modelLeoLength.ToString("#0.###",CultureInfo.InvariantCulture);
-                                lines[zeilenNummer + 10] = cHeight.ToString("#0.###", CultureInfo.InvariantCulture);
+                                lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Width] = modelLeoWidth.ToString("#0.###",CultureInfo.InvariantCulture);
+                                lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Length] = modelLeoLength.ToString("#0.###",CultureInfo.InvariantCulture);
+                                lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Height] = cHeight.ToString("#0.###", CultureInfo.InvariantCulture);
 
                             }
                         }
