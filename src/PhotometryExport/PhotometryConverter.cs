@@ -676,7 +676,7 @@ namespace PhotometryExport
         {
             get
             {
-                int cStart, cEnd, num;
+                int cStart, cEnd;
                 cStart = cEnd = 0;
 
                 switch (Symmetry)
@@ -702,8 +702,7 @@ namespace PhotometryExport
                         cEnd = NrCPlanes / 4 + 1;
                         break;
                 }
-                num = cEnd - cStart + 1;
-                return num;
+                return cEnd - cStart + 1;
             }
         }
 
@@ -903,8 +902,7 @@ namespace PhotometryExport
         {
             if (DeltaC != 0)
             {
-                double i = CPlanes[2] - CPlanes[1];
-                return i;
+                return CPlanes[2] - CPlanes[1];
             }
             return -1;
         }

@@ -1971,14 +1971,12 @@ namespace PhotometryExport
                         int indexer = 0;
                         foreach (var zeilin in zeile)
                         {
-                            string tmpString = zeilin;
-                            zeile3[indexer] = tmpString;
+                            zeile3[indexer] = zeilin;
                             indexer++;
                         }
                         foreach (var zeilin in zeile2)
                         {
-                            string tmpString = zeilin;
-                            zeile3[indexer] = tmpString;
+                            zeile3[indexer] = zeilin;
                             indexer++;
                         }
                         zeile = zeile3;
@@ -2071,7 +2069,7 @@ namespace PhotometryExport
                 if (tmpLines.Count > 0) //nur für Mehrfachlampen
                 {
                     lines[zeilenNummer + (int)FixedIESLinesAfterTILT.NrLamps] = lampsNumber.ToString("0",CultureInfo.InvariantCulture);
-                    lines[zeilenNummer + (int)FixedIESLinesAfterTILT.LumenPerLamp] = (lumensInIesString);
+                    lines[zeilenNummer + (int)FixedIESLinesAfterTILT.LumenPerLamp] = lumensInIesString;
                     lines[zeilenNummer + (int)FixedIESLinesAfterTILT.Wattage] = fullLoad.ToString("#0.###", CultureInfo.InvariantCulture);
                 }
                 if (!hasModel)
