@@ -2282,11 +2282,10 @@ namespace PhotometryExport
                                     leoZ = m4d.DataItems[index].Leos[0].Size.Z;
                                 }
 
-                                break;
+                                return true;
                             }
                         }
                     }
-                    return m4d.DataItems.Any(d => d.Leos != null && d.Leos.Count > 0);
                 }
 
                 return false;
